@@ -228,6 +228,31 @@ public sealed class DownloadBypassConfig
         && s.IndexOfAny(new[] { ',', ' ', ':' }) < 0;
 }
 
+public sealed class ExitServer
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("country")]
+    public string Country { get; set; } = "";
+
+    [JsonPropertyName("expectedIp")]
+    public string ExpectedIp { get; set; } = "";
+
+    [JsonPropertyName("enabled")]
+    public bool Enabled { get; set; }
+}
+
+/// <summary>
+/// The config's "update" block; the client reads the update manifest itself, so no field is used here.
+/// </summary>
+public sealed class UpdateInfo
+{
+}
+
 public sealed class EntryServer
 {
     [JsonPropertyName("host")]

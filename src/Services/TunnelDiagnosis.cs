@@ -144,3 +144,8 @@ public static class TunnelDiagnosis
         return null;
     }
 }
+
+/// <summary>
+/// The one customer sentence, what to do about it, and the stable machine code.
+/// </summary>
+public sealed record Diagnosis(string Title, string Action, string Code);

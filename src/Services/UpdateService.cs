@@ -3,6 +3,7 @@ using System.Net.Http;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using ElnoVia.Models;
 
 namespace ElnoVia.Services;
@@ -156,4 +157,19 @@ public sealed class UpdateService
         {
         }
     }
+}
+
+/// <summary>
+/// The version.json manifest: the installer's version, its download URL and its SHA-256 in hex.
+/// </summary>
+public sealed class UpdateManifest
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+
+    [JsonPropertyName("sha256")]
+    public string Sha256 { get; set; } = "";
 }
