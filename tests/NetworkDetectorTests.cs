@@ -23,7 +23,7 @@ public class NetworkDetectorTests
         {
             Reading("small", "10.3.0.5", "255.255.255.248", new[] { "10.3.0.1" }, index: 1),
             Reading("b", "10.2.0.5", gateways: new[] { "10.2.0.1" }, index: 5),
-            Reading("ics", "192.168.137.1", shared: true, index: 9),
+            Reading("ics", "192.168.137.1", "255.255.255.252", shared: true, index: 9),
             Reading("ethernet", "10.1.0.5", gateways: new[] { "10.1.0.1" }, index: 7),
             Reading("a", "10.4.0.5", gateways: new[] { "10.4.0.1" }, index: 2),
         };
