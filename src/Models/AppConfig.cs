@@ -247,7 +247,7 @@ public sealed class ExitServer
 }
 
 /// <summary>
-/// The config's "update" block; the client reads the update manifest itself, so no field is used here.
+/// The config's "update" block. No line reads a field of it, so it holds none.
 /// </summary>
 public sealed class UpdateInfo
 {
