@@ -4,7 +4,6 @@
 #include <arpa/inet.h>
 #include <stdint.h>
 #include <stdio.h>
-#include <string.h>
 
 #define ERROR_BAD_NET_NAME 67
 
