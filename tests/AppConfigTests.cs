@@ -31,6 +31,7 @@ public class AppConfigTests
         var exit = config.ResolveExit()!;
         Assert.Equal(("Frankfurt", "DE", "203.0.113.96", false), (exit.Name, exit.Country, exit.ExpectedIp, exit.Enabled));
         Assert.Equal("entry.example:8443", config.Entry.Address);
+        Assert.False(config.Entry.AllowInsecure);
         Assert.True(config.Relay!.IsUsable);
         Assert.Equal("relay.example:443", config.Relay.Address);
         Assert.True(config.DownloadBlock!.IsUsable);

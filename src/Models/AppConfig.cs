@@ -265,7 +265,7 @@ public sealed class EntryServer
     public string Sni { get; set; } = "test";
 
     [JsonPropertyName("allowInsecure")]
-    public bool AllowInsecure { get; set; } = true;
+    public bool AllowInsecure { get; set; }
 
     [JsonPropertyName("user")]
     public string User { get; set; } = "";
